@@ -7,6 +7,7 @@ using System.Windows.Forms;
 using System.Threading;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace VolCAN
 {
@@ -28,6 +29,16 @@ namespace VolCAN
             }
             else
                 SaveLog("P2_CCM_Erase() SBL ERROR");
+            return false;
+        }
+
+        public bool P2_CCM_Erase_29F200BB(byte MH, byte ML, byte LH, byte LL, ref byte[] binSBL)
+        {
+            if (ECU_SendSBL(CANchannelID2MS, 0x29, 0x0, 0x04, 0x20, 0x00, binSBL))
+                if (CAN_SendORG(CANchannelID2MS, 0x29, MH, ML, LH, LL))
+                    if (CAN_EraseBlock(CANchannelID2MS, 0x29, 0x00))
+                        return true;
+            SaveLog(String.Format("P2_CCM_Erase_29F200BB() Erase fail @ADR {0:x2}:{1:x2}:{2:x2}:{3:x2}", MH, ML, LH, LL));
             return false;
         }
 
@@ -57,6 +68,31 @@ namespace VolCAN
 
             return false;
         }        
+
+        ///<summary>
+        ///Writes <paramref name="len" /> bytes of <paramref name="data" /> to the CCM from MH ML LH LL, in blocks of <paramref name="blocksize" />
+        ///</summary>
+        public bool P2_CCM_WriteArea(int CANchannelID, byte MH, byte ML, byte LH, byte LL, int len, int blocksize, ref byte[] data)
+        {
+            MyUnion adress = new MyUnion { MH = MH, ML = ML, LH = LH, LL = LL };
+            if (len > data.Length)
+            {
+                SaveLog(String.Format("len > data.Length len=" + "{0:x2}" + " data=" + "{1:x2}", len, data.Length));
+                return false;
+            }
+            for (int i = 0; i < len; i += blocksize)
+            {
+                byte[] block = new byte[Math.Min(blocksize, len - i)];
+                Buffer.BlockCopy(data, i, block, 0, block.Length);
+                if (!CAN_SendBlock(CANchannelID, 0x29, adress.MH, adress.ML, adress.LH, adress.LL, block, CAN_CalcChecksum(ref block, 0, block.Length)))
+                {
+                    SaveLog(String.Format("P2_CCM_WriteArea() Fail @ADR " + "{0:x2}" + ":" + "{1:x2}" + ":" + "{2:x2}" + ":" + "{3:x2}", adress.MH, adress.ML, adress.LH, adress.LL));
+                    return false;
+                }
+                adress.value += block.Length;
+            }
+            return true;
+        }
         public bool P2_AUM_PGM_GetPBL(ref string sECUTypeResult)
         {
             if (!PGM_Set)
@@ -656,6 +692,43 @@ namespace VolCAN
              return false;
          }
 
+        ///<summary>
+        ///Erases the ECU named by ecu_addr in the header from its erase address, then writes each block
+        ///</summary>
+        public bool CAN_SendVBF(ref VersatileBinary vbBinaryFile)
+        {
+            Match ecuMatch = Regex.Match(vbBinaryFile.Header, @"ecu_addr=0x([0-9A-Fa-f]+);");
+            Match eraseMatch = Regex.Match(vbBinaryFile.Header, @"erase=0x([0-9A-Fa-f]+);");
+            if (!ecuMatch.Success)
+            {
+                SaveLog("CAN_SendVBF() No ecu_addr in header");
+                return false;
+            }
+            byte ECU = Convert.ToByte(ecuMatch.Groups[1].Value, 16);
+            int CANchannelID = P2X_ECU_MS.Contains(ECU) ? CANchannelID2MS : CANchannelID1HS;
+            MyUnion adress = new MyUnion();
+
+            if (eraseMatch.Success)
+            {
+                adress.value = Convert.ToInt32(eraseMatch.Groups[1].Value, 16);
+                if (!CAN_SendORG(CANchannelID, ECU, adress.MH, adress.ML, adress.LH, adress.LL) || !CAN_EraseBlock(CANchannelID, ECU, 0x00))
+                {
+                    SaveLog("CAN_SendVBF() Erase fail");
+                    return false;
+                }
+            }
+            foreach (VersatileData vbData in vbBinaryFile.VData)
+            {
+                adress.value = vbData.Start;
+                if (!CAN_SendBlock(CANchannelID, ECU, adress.MH, adress.ML, adress.LH, adress.LL, vbData.Data, vbData.Checksum))
+                {
+                    SaveLog(String.Format("CAN_SendVBF() Write fail @ADR {0:x8}", vbData.Start));
+                    return false;
+                }
+            }
+            return true;
+        }
+
         private static TripleDES CreateDES(string key)
         {
             MD5 md5 = new MD5CryptoServiceProvider();
@@ -887,6 +960,16 @@ namespace VolCAN
                 return true;
             }
             return false;
+        }
+
+        ///<summary>
+        ///Reads the ETM flash into <paramref name="data" />, in the programming session
+        ///</summary>
+        public bool ETM_Read(ref byte[] data)
+        {
+            if (!PGM_Set)
+                CAN_StartPGM();
+            return P2_AUM_ReadArea(CANchannelID1HS, 0x12, 0x00, 0x00, 0x00, 0x00, data.Length / 0x200, ref data);
         }
 
        

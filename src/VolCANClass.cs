@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows.Forms;
 using J2534Driver;
 using System.Threading;
+using System.IO;
 
 namespace VolCAN
 {
@@ -13,6 +14,141 @@ namespace VolCAN
     ///</summary>
     public partial class VolCANClass
     {
+        #region "Device and state"
+
+        public J2534 passThru;
+        public J2534Err eStatus = J2534Err.STATUS_NOERROR;
+        public List<PassThruMsg> rxMsg1 = new List<PassThruMsg>();
+        public int CANchannelID1HS;
+        public int CANchannelID2MS;
+        public bool PGM_Set = false;
+        public bool SBL_sent = false;
+        public int PGMmsgID1;
+        public int PGMmsgID2;
+        public int iLastError;
+        public ProgressInfo prgInfo = new ProgressInfo();
+        public string LogFileName = "VolCAN.log";
+
+        //MS-CAN and HS-CAN Modules/ECUs, as scanned by Read_DTCs
+        public byte[] P2X_ECU_MS = { 0x29, 0x2E, 0x2F, 0x43, 0x45, 0x46, 0x47, 0x48, 0x51, 0x52, 0x54, 0x58, 0x60, 0x62, 0x64, 0x65, 0x66, 0x67, 0x68,
+                                   0x6D, 0x69, 0x6A, 0x6D, 0x72 };
+        public byte[] P2X_ECU_HS = { 0x01, 0x03, 0x11, 0x12, 0x18, 0x1A, 0x20, 0x28, 0x2B, 0x30, 0x49, 0x50, 0x6E, 0x7A, 0x70 };
+
+        ///<summary>
+        ///Opens the CAN interface on <paramref name="passThru" />, with its HS-CAN and MS-CAN channels
+        ///</summary>
+        public VolCANClass(J2534 passThru, int CANchannelID1HS, int CANchannelID2MS)
+        {
+            this.passThru = passThru;
+            this.CANchannelID1HS = CANchannelID1HS;
+            this.CANchannelID2MS = CANchannelID2MS;
+        }
+
+        ///<summary>
+        ///Appends <paramref name="sMessage" /> with a time stamp to the log file
+        ///</summary>
+        public void SaveLog(string sMessage)
+        {
+            File.AppendAllText(LogFileName, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " " + sMessage + Environment.NewLine);
+        }
+
+        public string ParseLastError(int iError)
+        {
+            return ((J2534Err)iError).ToString();
+        }
+
+        public void CAN_ClearBuffers()
+        {
+            passThru.ClearRxBuffer(CANchannelID1HS);
+            passThru.ClearRxBuffer(CANchannelID2MS);
+        }
+
+        ///<summary>
+        ///Writes <paramref name="CANMsg" />, leaves the status in eStatus
+        ///</summary>
+        public bool CAN_WriteMsg(int CANchannelID, PassThruMsg CANMsg, int MsgNumber)
+        {
+            List<PassThruMsg> txMsgs = new List<PassThruMsg> { CANMsg };
+            eStatus = passThru.WriteMsgs(CANchannelID, ref txMsgs, ref MsgNumber, 100);
+            if (eStatus != J2534Err.STATUS_NOERROR)
+            {
+                iLastError = (int)eStatus;
+                SaveLog(string.Format("CAN_WriteMsg() {0}", eStatus));
+                return false;
+            }
+            return true;
+        }
+
+        public bool CAN_WriteMsg_29bit(int CANchannelID, byte[] data)
+        {
+            PassThruMsg CANMsg = new PassThruMsg(ProtocolID.CAN, TxFlag.CAN_29BIT_ID, data) { RxStatus = RxStatus.TX_MSG_TYPE, ExtraDataIndex = 0 };
+            return CAN_WriteMsg(CANchannelID, CANMsg, 1);
+        }
+
+        ///<summary>
+        ///Reads up to <paramref name="MsgCount" /> frames into <paramref name="buff" />, false when none
+        ///</summary>
+        public bool CAN_ReadMsgs(int CANchannelID, List<byte[]> buff, int MsgCount)
+        {
+            rxMsg1.Clear();
+            eStatus = passThru.ReadMsgs(CANchannelID, ref rxMsg1, ref MsgCount, 100);
+            if (eStatus != J2534Err.STATUS_NOERROR)
+            {
+                iLastError = (int)eStatus;
+                return false;
+            }
+            foreach (PassThruMsg msg in rxMsg1)
+            {
+                buff.Add(msg.Data);
+            }
+            return buff.Count > 0;
+        }
+
+        ///<summary>
+        ///8-bit sum of <paramref name="length" /> bytes of <paramref name="data" /> from <paramref name="start" />
+        ///</summary>
+        public byte CAN_CalcChecksum(ref byte[] data, int start, int length)
+        {
+            byte bChecksum = 0;
+            for (int i = start; i < start + length; i++)
+            {
+                bChecksum += data[i];
+            }
+            return bChecksum;
+        }
+
+        ///<summary>
+        ///Loads the secondary boot loader <paramref name="binSBL" /> at MH ML LH LL of <paramref name="ECU" /> and starts it, once
+        ///</summary>
+        public bool ECU_SendSBL(int CANchannelID, byte ECU, byte MH, byte ML, byte LH, byte LL, byte[] binSBL)
+        {
+            if (SBL_sent)
+            {
+                return true;
+            }
+            prgInfo.Text = "Send SBL...";
+            if (CAN_SendBlock(CANchannelID, ECU, MH, ML, LH, LL, binSBL, CAN_CalcChecksum(ref binSBL, 0, binSBL.Length)))
+                if (CAN_SendExec(CANchannelID, ECU))
+                {
+                    SBL_sent = true;
+                    return true;
+                }
+            SaveLog(string.Format("ECU_SendSBL() Fail ECU {0:x2}", ECU));
+            return false;
+        }
+
+        ///<summary>
+        ///Writes <paramref name="data" /> at MH ML LH LL of <paramref name="ECU" /> and checks it against <paramref name="bChecksum" />
+        ///</summary>
+        public bool CAN_SendBlock(int CANchannelID, byte ECU, byte MH, byte ML, byte LH, byte LL, byte[] data, byte bChecksum)
+        {
+            return CAN_SendORG(CANchannelID, ECU, MH, ML, LH, LL)
+                && CAN_SendData(CANchannelID, ECU, data)
+                && CAN_Checksum(CANchannelID, ECU, MH, ML, LH, LL, bChecksum);
+        }
+
+        #endregion
+
         #region "ECU CAN Interface / OBD"
 
         ///<summary>
