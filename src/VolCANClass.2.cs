@@ -93,6 +93,7 @@ namespace VolCAN
             }
             return true;
         }
+
         public bool P2_AUM_PGM_GetPBL(ref string sECUTypeResult)
         {
             if (!PGM_Set)

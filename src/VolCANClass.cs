@@ -180,8 +180,8 @@ namespace VolCAN
                 return false;
             }
 
-            // The 100 ms pause gives the module time to answer before the 5 ms read. A slower
-            // module returns nothing here, and the method returns false.
+            // The 100 ms pause gives the module time to answer before up to five frames are read.
+            // A slower module returns nothing here, and the method returns false.
             Thread.Sleep(100);
             buff.Clear();
             //Analyse the response
@@ -536,8 +536,8 @@ namespace VolCAN
                 return false;
             }
 
-            // The wait of 200 ms and read timeout of 50 ms are longer than in CAN_ReadDTC. The
-            // read's own result is ignored, and only buff.Count decides success.
+            // The wait of 200 ms and the read of up to 50 frames are longer than in CAN_ReadDTC.
+            // The read's own result is ignored, and only buff.Count decides success.
             Thread.Sleep(200);
             buff.Clear();
             //Analyse the response

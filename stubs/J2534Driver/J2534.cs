@@ -7,11 +7,11 @@ using System.Collections.Generic;
 
 namespace J2534Driver
 {
-    public enum ProtocolID { CAN, ISO15765 }
+    public enum ProtocolID { CAN = 0x05, ISO15765 = 0x06 }
 
-    public enum TxFlag { NONE, CAN_29BIT_ID }
+    public enum TxFlag { CAN_29BIT_ID = 0x100 }
 
-    public enum RxStatus { NONE, TX_MSG_TYPE }
+    public enum RxStatus { TX_MSG_TYPE = 0x01 }
 
     public enum J2534Err { STATUS_NOERROR, STATUS_BUFFER_EMPTY, ERR_NULL_PARAMETER, ERR_INVALID_MSG_ID }
 
