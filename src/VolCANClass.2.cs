@@ -34,10 +34,10 @@ namespace VolCAN
 
         public bool P2_CCM_Erase_29F200BB(byte MH, byte ML, byte LH, byte LL, ref byte[] binSBL)
         {
+            MyUnion adress = new MyUnion { MH = MH, ML = ML, LH = LH, LL = LL };
             if (ECU_SendSBL(CANchannelID2MS, 0x29, 0x0, 0x04, 0x20, 0x00, binSBL))
-                if (CAN_SendORG(CANchannelID2MS, 0x29, MH, ML, LH, LL))
-                    if (CAN_EraseBlock(CANchannelID2MS, 0x29, 0x00))
-                        return true;
+                if (P2_AUM_EraseBlock(0x29, adress.value, 0x00))
+                    return true;
             SaveLog(String.Format("P2_CCM_Erase_29F200BB() Erase fail @ADR {0:x2}:{1:x2}:{2:x2}:{3:x2}", MH, ML, LH, LL));
             return false;
         }
