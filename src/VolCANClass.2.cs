@@ -553,7 +553,8 @@ namespace VolCAN
                 {
                     SaveLog(String.Format("Error Failed at " + "{0:x2}" + ":" + "{1:x2}" + ":" + "{2:x2}" + ":" + "{3:x2}" + " ROWcounter " + "{4:x2}" + " DATApos " + "{5:x2}" + " ReturnData " + "{6:x2}", adress.MH, adress.ML, adress.LH, adress.LL, ROWcounter, DATApos, dataBinary.Count));
                     SaveLog(String.Format("Error ReadArea   " + "{0:x2}" + "{1:x2}" + "{2:x2}" + "{3:x2}" + ":" + "{4:x2}" + "." + "{5:x2}" + "." + "{6:x2}" + "." + "{7:x2}" + "." + "{8:x2}" + "." + "{9:x2}" + "." + "{10:x2}" + "." + "{11:x2}", _PtMsg.Data[0], _PtMsg.Data[1], _PtMsg.Data[2], _PtMsg.Data[3], _PtMsg.Data[4], _PtMsg.Data[5], _PtMsg.Data[6], _PtMsg.Data[7], _PtMsg.Data[8], _PtMsg.Data[9], _PtMsg.Data[10], _PtMsg.Data[11]));
-                    SaveLog(String.Format("Error ReturnData " + "{0:x2}" + "{1:x2}" + "{2:x2}" + "{3:x2}" + ":" + "{4:x2}" + "." + "{5:x2}" + "." + "{6:x2}" + "." + "{7:x2}" + "." + "{8:x2}" + "." + "{9:x2}" + "." + "{10:x2}" + "." + "{11:x2}", dataBinary[0][0], dataBinary[0][1], dataBinary[0][2], dataBinary[0][3], dataBinary[0][4], dataBinary[0][5], dataBinary[0][6], dataBinary[0][7], dataBinary[0][8], dataBinary[0][9], dataBinary[0][10], dataBinary[0][11]));
+                    if (dataBinary.Count > 0)
+                        SaveLog(String.Format("Error ReturnData " + "{0:x2}" + "{1:x2}" + "{2:x2}" + "{3:x2}" + ":" + "{4:x2}" + "." + "{5:x2}" + "." + "{6:x2}" + "." + "{7:x2}" + "." + "{8:x2}" + "." + "{9:x2}" + "." + "{10:x2}" + "." + "{11:x2}", dataBinary[0][0], dataBinary[0][1], dataBinary[0][2], dataBinary[0][3], dataBinary[0][4], dataBinary[0][5], dataBinary[0][6], dataBinary[0][7], dataBinary[0][8], dataBinary[0][9], dataBinary[0][10], dataBinary[0][11]));
  
                     prgInfo.Active = false;
                     return false;

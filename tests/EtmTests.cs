@@ -54,9 +54,12 @@ namespace VolCAN.Tests
             }
             string file = Path.GetTempFileName();
 
-            Assert.True(sim.Open().ETM_Read(file));
+            VolCANClass can = sim.Open();
+            Assert.True(can.ETM_Read(file));
 
             Assert.Equal(mem.Take(0x20000), File.ReadAllBytes(file));
+            sim.Device.Responder = null;
+            Assert.False(can.ETM_Read(file + ".2"));
         }
     }
 
