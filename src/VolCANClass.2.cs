@@ -216,7 +216,7 @@ namespace VolCAN
                         if (!P2_AUM_EraseBlock(0x60, 0x8000, 1))
                             return false;
                         System.Threading.Thread.Sleep(500);
-                        if (!P2_AUM_WriteArea(CANchannelID2MS, 0x60, 0x1000, 0x1000, 0x8000, ref binFLASH))
+                        if (!P2_AUM_WriteArea(CANchannelID2MS, 0x60, 0x1000, 0x1000, 0xB000, ref binFLASH))
                         {
                             SaveLog("P2_AUM_WriteFlash() AZ60 Write EXEC Fail from " + sFLASHfilename);
                             return false;
@@ -243,7 +243,7 @@ namespace VolCAN
                             return false;
 
                         System.Threading.Thread.Sleep(500);
-                        if (!P2_AUM_WriteArea(CANchannelID2MS, 0x60, 0xC000, 0xC000, 0x0700, ref binFLASH))
+                        if (!P2_AUM_WriteArea(CANchannelID2MS, 0x60, 0xC000, 0xC000, 0x1000, ref binFLASH))
                         {
                             SaveLog("P2_AUM_WriteFlash() Write SIGCFG Fail from " + sFLASHfilename);
                             return false;
@@ -275,7 +275,7 @@ namespace VolCAN
                     System.Threading.Thread.Sleep(500);
                     if (P2_AUM_ReadArea(CANchannelID2MS, 0x60, 0x0, 0x00, 0x0, 0x0, 127, ref binCCM))
                     {
-                        BinaryWriter binWriterBIN = new BinaryWriter(File.OpenWrite(sFLASHfilename));
+                        BinaryWriter binWriterBIN = new BinaryWriter(File.Create(sFLASHfilename));
                         binWriterBIN.Write(binCCM, 0, binCCM.Length);
                         binWriterBIN.Close();
                         System.Threading.Thread.Sleep(500);
@@ -616,9 +616,14 @@ namespace VolCAN
                             binData[j + 5 - lStart] = dataBin[11];
                             j += 6;
                             prgInfo.Value = j;
+                            continue;
                         }
                     }
                 }
+                SaveLog(String.Format("ECM_ReadFlash() no reply at {0:x6}", j));
+                prgInfo.Active = false;
+                prgInfo.Text = "Read ECM failed!";
+                return;
             }
             while (j < lEnd);
 
@@ -629,7 +634,7 @@ namespace VolCAN
             {
                 try
                 {
-                    BinaryWriter binWriter1 = new BinaryWriter(File.OpenWrite(strFileName));
+                    BinaryWriter binWriter1 = new BinaryWriter(File.Create(strFileName));
                     binWriter1.Write(binData, 0, iTransferSize + 1);
                     binWriter1.Close();
                 }
@@ -956,7 +961,7 @@ namespace VolCAN
             byte[] data = new byte[0x20000];    //Read in chunks of 8192 * 16 = 131072
             if (ETM_Read(ref data))
             {
-                BinaryWriter binWriterBIN = new BinaryWriter(File.OpenWrite(sFLASHfilename));
+                BinaryWriter binWriterBIN = new BinaryWriter(File.Create(sFLASHfilename));
                 binWriterBIN.Write(data, 0, data.Length);
                 binWriterBIN.Close();
                 return true;

@@ -31,7 +31,7 @@ namespace VolCAN
 
         //MS-CAN and HS-CAN Modules/ECUs, as scanned by Read_DTCs
         public byte[] P2X_ECU_MS = { 0x29, 0x2E, 0x2F, 0x43, 0x45, 0x46, 0x47, 0x48, 0x51, 0x52, 0x54, 0x58, 0x60, 0x62, 0x64, 0x65, 0x66, 0x67, 0x68,
-                                   0x6D, 0x69, 0x6A, 0x6D, 0x72 };
+                                   0x69, 0x6A, 0x6D, 0x72 };
         public byte[] P2X_ECU_HS = { 0x01, 0x03, 0x11, 0x12, 0x18, 0x1A, 0x20, 0x28, 0x2B, 0x30, 0x49, 0x50, 0x6E, 0x7A, 0x70 };
 
         ///<summary>
@@ -318,11 +318,11 @@ namespace VolCAN
 
             //First MS-CAN Modules/ECUs
             byte[] Modules_MS = { 0x29, 0x2E, 0x2F, 0x43, 0x45, 0x46, 0x47, 0x48, 0x51, 0x52, 0x54, 0x58, 0x60, 0x62, 0x64, 0x65, 0x66, 0x67, 0x68,
-                                0x6D, 0x69, 0x6A, 0x6D, 0x72 };
+                                0x69, 0x6A, 0x6D, 0x72 };
 
             //MS description
             string[] Modules_MS_text = { "CCM", "PSM(L)", "PSM(R)", "DDM", "PDM", "REM", "UEM", "SWM", "DIM", "AEM", "ICM", "SRS", "AUM", "RTI", "PHM", "ATM", "MMM", "0x67", "SUB",
-                                        "AUD", "MP1", "MP2", "AUD", "GPS" };
+                                        "MP1", "MP2", "AUD", "GPS" };
 
             //Then HS-CAN modules
             byte[] Modules_HS = { 0x01, 0x03, 0x11, 0x12, 0x18, 0x1A, 0x20, 0x28, 0x2B, 0x30, 0x49, 0x50, 0x6E, 0x7A, 0x70 };
@@ -1126,7 +1126,7 @@ namespace VolCAN
                 CANMsg.Data[11] = data[pos + 5];
                 CANMsg.Data[5] = 0xAE;
             }
-            if (!CAN_WriteMsg(CANchannelID, CANMsg, MsgNumber))
+            if (size > 0 && !CAN_WriteMsg(CANchannelID, CANMsg, MsgNumber))
             {
                 prgInfo.Active = false;
                 return false;
@@ -1251,9 +1251,9 @@ namespace VolCAN
             {
                 //Invalid response
                 SaveLog(string.Format("CAN_SendExec() EXEC Fail: {0:x2}{1:x2}{2:x2}{3:x2}:{4:x2}.{5:x2}.{6:x2}.{7:x2}.{8:x2}.{9:x2}.{10:x2}.{11:x2}",
-                CANMsg.Data[0], CANMsg.Data[1], CANMsg.Data[2], CANMsg.Data[3],
-                CANMsg.Data[4], CANMsg.Data[5], CANMsg.Data[6], CANMsg.Data[7],
-                CANMsg.Data[8], CANMsg.Data[9], CANMsg.Data[10], CANMsg.Data[11]));
+                rxMsg1[0].Data[0], rxMsg1[0].Data[1], rxMsg1[0].Data[2], rxMsg1[0].Data[3],
+                rxMsg1[0].Data[4], rxMsg1[0].Data[5], rxMsg1[0].Data[6], rxMsg1[0].Data[7],
+                rxMsg1[0].Data[8], rxMsg1[0].Data[9], rxMsg1[0].Data[10], rxMsg1[0].Data[11]));
 
                 prgInfo.Text = "CAN error!";
                 return false;

@@ -108,7 +108,7 @@ namespace VolCAN.Tests
 
             sim.Device.Sent.Clear();
             Assert.True(can.Reset_DTCs());
-            Assert.Equal(2 * 24, sim.Device.Sent.FindAll(s => s.Key == MsChannel).Count);
+            Assert.Equal(2 * 23, sim.Device.Sent.FindAll(s => s.Key == MsChannel).Count);
             Assert.Equal(2 * 15, sim.Device.Sent.FindAll(s => s.Key == HsChannel).Count);
             Assert.Equal(2, sim.SentOn(HsChannel, 0xCB, 0x7A).Count);
         }

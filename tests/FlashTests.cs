@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 using static VolCAN.Tests.Modules;
 
@@ -26,6 +27,9 @@ namespace VolCAN.Tests
             Assert.True(can.CAN_SendExec(MsChannel, 0x60));
             Assert.True(can.CAN_EraseBlock(MsChannel, 0x60, 0x02));
             Assert.Equal(2, sim.SentOn(MsChannel, 0x60, 0xF8).Count(f => f[6] == 0x02));
+            int sent = sim.Device.Sent.Count;
+            Assert.True(can.CAN_SendData(MsChannel, 0x60, new byte[] { 1, 2, 3, 4, 5, 6 }));
+            Assert.Single(sim.Device.Sent.Skip(sent));
         }
 
         [Fact]
@@ -154,14 +158,18 @@ namespace VolCAN.Tests
             byte[] binSBL = { 0x11, 0x22, 0x33, 0x44, 0x55, 0x66, 0x77 };
             byte[] binFLASH = new byte[65536];
             binFLASH[0x2000] = 0x5A;
+            binFLASH[0xA000] = 0x5B;
             binFLASH[0xC105] = 0xA5;
+            binFLASH[0xC900] = 0xA6;
             string file = Path.GetTempFileName();
             File.WriteAllBytes(file, binFLASH);
 
             Assert.True(can.P2_AUM_WriteFlash(file, ref binSBL, "AZ60", false));
 
             Assert.Equal(0x5A, sim.Mem(0x60)[0x2000]);
+            Assert.Equal(0x5B, sim.Mem(0x60)[0xA000]);
             Assert.Equal(0xA5, sim.Mem(0x60)[0xC105]);
+            Assert.Equal(0xA6, sim.Mem(0x60)[0xC900]);
             Assert.Equal(10, sim.SentOn(MsChannel, 0x60, 0xF8).Count / 2);
         }
     }
@@ -182,6 +190,9 @@ namespace VolCAN.Tests
             sim.Open().ECM_ReadFlash(file, 0x100, 0x1FF);
 
             Assert.Equal(mem.Skip(0x100).Take(0x100), File.ReadAllBytes(file));
+            sim.Device.Responder = null;
+            Assert.True(Task.Run(() => sim.Open().ECM_ReadFlash(file + ".2", 0, 6)).Wait(5000));
+            Assert.False(File.Exists(file + ".2"));
         }
 
         [Fact]
