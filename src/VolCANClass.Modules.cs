@@ -173,7 +173,7 @@ namespace VolCAN
             binReaderFLASH.Read(binFLASH, 0, binFLASH.Length);
             binReaderFLASH.Close();
 
-            byte[] binCCM = new byte[65536];    //Read in chunks of 128 rows x 64
+            byte[] binAUM = new byte[65536];    //Read in chunks of 128 rows x 64
 
             bool fEXECwrite = false;
             bool fSIGCFGwrite = false;
@@ -186,18 +186,18 @@ namespace VolCAN
                 if (ECU_SendSBL(CANchannelID2MS, 0x60, 0x0, 0x00, 0x01, 0x00, binSBL))
                 {
                     System.Threading.Thread.Sleep(500);
-                    if(P2_AUM_ReadArea(CANchannelID2MS, 0x60, 0x0, 0x00, 0x0, 0x0, 127, ref binCCM))
+                    if(P2_AUM_ReadArea(CANchannelID2MS, 0x60, 0x0, 0x00, 0x0, 0x0, 127, ref binAUM))
                     {
                         for (int i = 0x1000; i < 0xC000; i++)
                         {
-                            if (binCCM[i] != binFLASH[i])
+                            if (binAUM[i] != binFLASH[i])
                             {
                                 fEXECwrite = true;
                             }
                         }
                         for (int i = 0xC000; i < 0xD000; i++)
                         {
-                            if (binCCM[i] != binFLASH[i])
+                            if (binAUM[i] != binFLASH[i])
                             {
                                 fSIGCFGwrite = true;
                             }
@@ -267,16 +267,16 @@ namespace VolCAN
 
         public bool P2_AUM_ReadFlash(string sFLASHfilename, ref byte[] binSBL, string sECUType)
         {
-            byte[] binCCM = new byte[65536];    //Read in chunks 
+            byte[] binAUM = new byte[65536];    //Read in chunks 
             if (sECUType == "AZ60")
             {
                 if (ECU_SendSBL(CANchannelID2MS, 0x60, 0x0, 0x00, 0x01, 0x00, binSBL))
                 {
                     System.Threading.Thread.Sleep(500);
-                    if (P2_AUM_ReadArea(CANchannelID2MS, 0x60, 0x0, 0x00, 0x0, 0x0, 127, ref binCCM))
+                    if (P2_AUM_ReadArea(CANchannelID2MS, 0x60, 0x0, 0x00, 0x0, 0x0, 127, ref binAUM))
                     {
                         BinaryWriter binWriterBIN = new BinaryWriter(File.Create(sFLASHfilename));
-                        binWriterBIN.Write(binCCM, 0, binCCM.Length);
+                        binWriterBIN.Write(binAUM, 0, binAUM.Length);
                         binWriterBIN.Close();
                         System.Threading.Thread.Sleep(500);
                     }
@@ -491,7 +491,7 @@ namespace VolCAN
             adress.LL = LL;
 
             long DATApos = 0;
-            int j = 1;
+            int MsgNumber = 1;
             long ROWcounter = 0;
 
             //request
@@ -509,7 +509,7 @@ namespace VolCAN
             CAN_ClearBuffers();
             dataBinary.Clear();
             Thread.Sleep(5);
-            if (!CAN_WriteMsg(CANchannelID, _PtMsg, j))
+            if (!CAN_WriteMsg(CANchannelID, _PtMsg, MsgNumber))
             {
                 prgInfo.Active = false;
                 return false;
@@ -523,7 +523,7 @@ namespace VolCAN
                 CAN_ClearBuffers();
                 dataBinary.Clear();
                 Thread.Sleep(1);
-                if (!CAN_WriteMsg(CANchannelID, _PtMsg, j))
+                if (!CAN_WriteMsg(CANchannelID, _PtMsg, MsgNumber))
                 {
                     prgInfo.Active = false;
                     return false;
@@ -572,7 +572,7 @@ namespace VolCAN
         public void ECM_ReadFlash(string strFileName, int lStart, int lEnd)
         {
             PassThruMsg _PtMsg = new PassThruMsg(ProtocolID.CAN, TxFlag.CAN_29BIT_ID, new byte[] { 0x00, 0x0F, 0xFF, 0xFE, 0x7A, 0xBC, 00, 00, 00, 00, 00, 00 }) { RxStatus = RxStatus.TX_MSG_TYPE, ExtraDataIndex = 0 };
-            int iLoops = 1;
+            int MsgNumber = 1;
 
             List<byte[]> dataBinary = new List<byte[]>();
 
@@ -600,7 +600,7 @@ namespace VolCAN
                 _PtMsg.Data[8] = ECMAdress.LH;
                 _PtMsg.Data[7] = ECMAdress.ML;
 
-                if (CAN_WriteMsg(CANchannelID1HS, _PtMsg, iLoops))
+                if (CAN_WriteMsg(CANchannelID1HS, _PtMsg, MsgNumber))
                 {
                     dataBinary.Clear();
                     if (CAN_ReadMsgs(CANchannelID1HS, dataBinary, 1))
@@ -754,8 +754,8 @@ namespace VolCAN
         public static byte[] Encryption(string CypherText, string key)
         {
             byte[] b = Convert.FromBase64String(CypherText);
-            ICryptoTransform decryptor = VolCANClass.CreateDES(key).CreateEncryptor();
-            return decryptor.TransformFinalBlock(b, 0, b.Length);
+            ICryptoTransform encryptor = VolCANClass.CreateDES(key).CreateEncryptor();
+            return encryptor.TransformFinalBlock(b, 0, b.Length);
         }
 
         public bool ETM_PGM_GetInfo(ref string sPartNr, ref string sSerialNr)
