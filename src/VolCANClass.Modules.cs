@@ -34,7 +34,7 @@ namespace VolCAN
 
         public bool P2_CCM_Erase_29F200BB(byte MH, byte ML, byte LH, byte LL, ref byte[] binSBL)
         {
-            MyUnion adress = new MyUnion { MH = MH, ML = ML, LH = LH, LL = LL };
+            FlashAddress adress = new FlashAddress { MH = MH, ML = ML, LH = LH, LL = LL };
             if (ECU_SendSBL(CANchannelID2MS, 0x29, 0x0, 0x04, 0x20, 0x00, binSBL))
                 if (P2_AUM_EraseBlock(0x29, adress.value, 0x00))
                     return true;
@@ -74,7 +74,7 @@ namespace VolCAN
         ///</summary>
         public bool P2_CCM_WriteArea(int CANchannelID, byte MH, byte ML, byte LH, byte LL, int len, int blocksize, ref byte[] data)
         {
-            MyUnion adress = new MyUnion { MH = MH, ML = ML, LH = LH, LL = LL };
+            FlashAddress adress = new FlashAddress { MH = MH, ML = ML, LH = LH, LL = LL };
             if (len > data.Length)
             {
                 SaveLog(String.Format("len > data.Length len=" + "{0:x2}" + " data=" + "{1:x2}", len, data.Length));
@@ -158,7 +158,7 @@ namespace VolCAN
 
         public bool P2_AUM_EraseBlock(byte ECU, int ADR, byte Param)
         {
-            MyUnion adress = new MyUnion { MH = 0, ML = 0, LH = 0, LL = 0 };
+            FlashAddress adress = new FlashAddress { MH = 0, ML = 0, LH = 0, LL = 0 };
             adress.value = ADR;
             if (CAN_SendORG(CANchannelID2MS, ECU, adress.MH, adress.ML, adress.LH, adress.LL))
                 if (CAN_EraseBlock(CANchannelID2MS, ECU, Param))
@@ -318,7 +318,7 @@ namespace VolCAN
 
         public bool P2_AUM_WriteArea(int CANchannelID, byte CANID, int ADR, int index, int len, ref byte[] data)
         {
-            var adress = new MyUnion { MH = 0, ML = 0, LH = 0, LL = 0 };
+            var adress = new FlashAddress { MH = 0, ML = 0, LH = 0, LL = 0 };
             adress.value = ADR;
             if (len > data.Length)
             {
@@ -483,7 +483,7 @@ namespace VolCAN
 
         public bool P2_AUM_ReadArea(int CANchannelID, byte CANID, byte MH, byte ML, byte LH, byte LL, int ROWS, ref byte[] data)
         {
-            MyUnion adress;
+            FlashAddress adress;
             adress.value = 0;
             adress.MH = MH;
             adress.ML = ML;
@@ -585,7 +585,7 @@ namespace VolCAN
             prgInfo.Text = "Read ECM";
 
             byte[] binData = new byte[iTransferSize + 6];
-            MyUnion ECMAdress;
+            FlashAddress ECMAdress;
             ECMAdress.LL = 0x00;
             ECMAdress.LH = 0x00;
             ECMAdress.ML = 0x00;
@@ -713,7 +713,7 @@ namespace VolCAN
             }
             byte ECU = Convert.ToByte(ecuMatch.Groups[1].Value, 16);
             int CANchannelID = P2X_ECU_MS.Contains(ECU) ? CANchannelID2MS : CANchannelID1HS;
-            MyUnion adress = new MyUnion();
+            FlashAddress adress = new FlashAddress();
 
             if (eraseMatch.Success)
             {

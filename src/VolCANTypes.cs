@@ -21,7 +21,7 @@ namespace VolCAN
     ///A 32-bit address and its bytes, low byte first
     ///</summary>
     [StructLayout(LayoutKind.Explicit)]
-    public struct MyUnion
+    public struct FlashAddress
     {
         [FieldOffset(0)] public int value;
         [FieldOffset(0)] public byte LL;
