@@ -77,7 +77,7 @@ namespace VolCAN
             FlashAddress adress = new FlashAddress { MH = MH, ML = ML, LH = LH, LL = LL };
             if (len > data.Length)
             {
-                SaveLog(String.Format("len > data.Length len=" + "{0:x2}" + " data=" + "{1:x2}", len, data.Length));
+                SaveLog(String.Format("len > data.Length len={0:x2} data={1:x2}", len, data.Length));
                 return false;
             }
             for (int i = 0; i < len; i += blocksize)
@@ -86,7 +86,7 @@ namespace VolCAN
                 Buffer.BlockCopy(data, i, block, 0, block.Length);
                 if (!CAN_SendBlock(CANchannelID, 0x29, adress.MH, adress.ML, adress.LH, adress.LL, block, CAN_CalcChecksum(ref block, 0, block.Length)))
                 {
-                    SaveLog(String.Format("P2_CCM_WriteArea() Fail @ADR " + "{0:x2}" + ":" + "{1:x2}" + ":" + "{2:x2}" + ":" + "{3:x2}", adress.MH, adress.ML, adress.LH, adress.LL));
+                    SaveLog(String.Format("P2_CCM_WriteArea() Fail @ADR {0:x2}:{1:x2}:{2:x2}:{3:x2}", adress.MH, adress.ML, adress.LH, adress.LL));
                     return false;
                 }
                 adress.value += block.Length;
