@@ -931,8 +931,7 @@ namespace VolCAN
                     byte[] decryptedMessage = decryptor.TransformFinalBlock(encryptedMessage, 0, encryptedMessage.Length);
                     sFileMessage = System.Text.Encoding.ASCII.GetString(decryptedMessage);
 
-                    VolCANClass.SavedData SavedData = new VolCANClass.SavedData();
-                    SavedData = XmlHelper.FromXml<VolCANClass.SavedData>(sFileMessage);
+                    VolCANClass.SavedData SavedData = XmlHelper.FromXml<VolCANClass.SavedData>(sFileMessage);
                     if (SavedData.ECUData.Count() > 0)
                     {
                         foreach (VolCANClass.ECUDATA ECUData in SavedData.ECUData)
